@@ -31,6 +31,16 @@ namespace FolderLaunch.Tests {
             }
         }
 
+        [Fact]
+        public void Job01_StartupSequenceHoldsRevealsAndRemovesItself() {
+            using (var box = new Sandbox(new[] { "其他" }, ("Alpha", "其他")))
+            using (var form = new MainForm(box.Config, true, false)) {
+                form.Show();
+                form.TestStartup();
+                Assert.Empty(All<StartupSequence>(form));
+            }
+        }
+
         static readonly string[] Cats = { "学习", "空分类", "其他" };
         static Button Btn(MainForm form, string name) => Get<Button>(form, name);
         static bool Warning(string text) => text.Contains("一键文件夹");
