@@ -44,7 +44,7 @@ namespace FolderLaunch.Tests {
                 config.folders.Add(new Entry { name = "Beta", path = box.Folder("Beta"), group = "其他" });
                 Store.Save(box.Config, config.folders, config.categories);
                 Assert.Equal(2, Store.Read(box.Config).Count);
-                Assert.Equal(1, Store.Read(box.Config + ".bak").Count);
+                Assert.Single(Store.Read(box.Config + ".bak"));
                 Assert.Empty(Directory.GetFiles(box.Root, "*.tmp"));
                 // A list that fails validation leaves the file as it was.
                 Assert.Throws<InvalidDataException>(() => Store.Save(box.Config, new List<Entry> { config.folders[0], config.folders[0] }));
