@@ -148,8 +148,9 @@ internal class ThemeCurtain : Control
                 CurtainPoster.Draw(pg, style, new RectangleF(0, 0, Width, Height));
             }
         }
-        // Through the intro the poster travels with its leading edge; afterwards it stands still.
-        e.Graphics.DrawImageUnscaled(poster, phase < IntroEnd ? (int)(-Width * (1f - Cover)) : 0, 0);
+        // Through the intro the poster travels with its leading edge; Cover is 1 afterwards, so it
+        // stands still.
+        e.Graphics.DrawImageUnscaled(poster, (int)(-Width * (1f - Cover)), 0);
     }
     public void Composite(Graphics g)
     {
