@@ -580,7 +580,7 @@ namespace FolderLaunch
 
         public override void Move(PointF p)
         {
-            if (!ready) { ready = true; pos = p; }
+            if (!ready) { ready = true; pos = target = p; }
             // Energy gains 0.018 per Manhattan pixel between samples (a 30 px jump adds 0.54) and
             // is capped at 1.
             energy = Math.Min(1f,

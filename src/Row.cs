@@ -927,7 +927,7 @@ namespace FolderLaunch {
         float MassesArtWidth(Graphics g, int w, float s, int off) {
             Section sec = Parent as Section;
             int visible = sec == null ? 1 : Math.Max(1, sec.VisibleCount);
-            if (visible >= 1) return 0;
+            if (visible <= 1) return 0;
             float area = Math.Min(280f * s, (w - off - 110f * s) * .56f);
             return area >= 48 * s ? area : 0;
         }

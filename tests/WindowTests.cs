@@ -41,6 +41,28 @@ namespace FolderLaunch.Tests {
             }
         }
 
+        [Fact]
+        public void Job01_MassesRowsOfASectionWithSeveralRowsDrawTheGroupArt() {
+            using (var box = new Sandbox(new[] { "学习", "其他" }, ("Alpha", "学习"), ("Beta", "学习"), ("Solo", "其他"))) {
+                Theme.Apply(2);
+                using (var form = Boot(box.Config)) {
+                    // At scale 1 the group art's last unit, 35 to 34 px short of the row's right
+                    // edge, lies past the spread art; the next pixel is plain row. A section of one row
+                    // draws no group art.
+                    form.ClientSize = new System.Drawing.Size(800, 960); Pump(() => RowOf(form, "Alpha").ArtScale == 1, 1000);
+                    Func<string, bool> art = name => {
+                        Row row = RowOf(form, name);
+                        using (var bmp = new System.Drawing.Bitmap(row.Width, row.Height)) {
+                            row.DrawToBitmap(bmp, new System.Drawing.Rectangle(0, 0, row.Width, row.Height));
+                            return bmp.GetPixel(row.Width - 35, row.Height / 2) != bmp.GetPixel(row.Width - 34, row.Height / 2);
+                        }
+                    };
+                    Assert.True(art("Alpha") && art("Beta"));
+                    Assert.False(art("Solo"));
+                }
+            }
+        }
+
         static readonly string[] Cats = { "学习", "空分类", "其他" };
         static Button Btn(MainForm form, string name) => Get<Button>(form, name);
         static bool Warning(string text) => text.Contains("一键文件夹");
