@@ -1,4 +1,4 @@
-using System; using System.Collections.Concurrent; using System.Collections.Generic; using System.Diagnostics; using System.Diagnostics.CodeAnalysis; using System.Drawing; using System.Drawing.Drawing2D; using System.Drawing.Imaging; using System.Drawing.Text; using System.Globalization; using System.IO; using System.IO.MemoryMappedFiles; using System.Net; using System.Net.WebSockets; using System.Runtime.InteropServices; using System.Security.Cryptography; using System.Text; using System.Text.RegularExpressions; using System.Threading; using System.Threading.Tasks; using System.Web.Script.Serialization; using System.Windows.Forms;
+using System; using System.Drawing; using System.Drawing.Drawing2D; using System.Windows.Forms;
 
 namespace FolderLaunch {
 /// <summary>

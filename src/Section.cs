@@ -1,13 +1,8 @@
 using System;
 using System.Drawing;
 using System.Drawing.Drawing2D;
-using System.Drawing.Text;
-using System.IO;
 using System.Linq;
-using System.Security.Cryptography;
-using System.Runtime.CompilerServices;
 using System.Windows.Forms;
-using System.Web.Script.Serialization;
 
 
 namespace FolderLaunch {

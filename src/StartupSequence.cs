@@ -2,8 +2,6 @@ using System;
 using System.Diagnostics;
 using System.Drawing;
 using System.Drawing.Drawing2D;
-using System.Drawing.Imaging;
-using System.Web.Script.Serialization;
 using System.Windows.Forms;
 namespace FolderLaunch
 {
