@@ -103,7 +103,7 @@ namespace FolderLaunch
                     if (hot) Theme.Rule(g, Theme.Gold, 2 * k, 0, h - 2, w, h - 2);
                 }
             }
-            else if (Theme.Current == Theme.Style.ForestLime)
+            else if (Theme.Current == Theme.Style.Masses)
             {
                 if (accented && Enabled && ForeColor != Color.White)
                 {

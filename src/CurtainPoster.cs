@@ -102,8 +102,8 @@ namespace FolderLaunch {
       // min(43.2, 35.6) = 35.6 px.
       float m=Math.Min(w*0.08f,24f*u);
       // Any style other than 0 or 1 falls through to the chronicle poster.
-      if(style==0) Wuling(g,w,h,u,m);
-      else if(style==1) Lone(g,w,h,u,m);
+      if(style==Theme.Style.Default) Wuling(g,w,h,u,m);
+      else if(style==Theme.Style.SignalBlack) Lone(g,w,h,u,m);
       else Masses(g,w,h,u,m);
       g.Restore(old);
     }

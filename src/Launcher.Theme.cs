@@ -17,7 +17,7 @@ namespace FolderLaunch {
             GoldDark=ColorTranslator.FromHtml("#8B784B"), Celadon=ColorTranslator.FromHtml("#DDE7CE"), Jade=ColorTranslator.FromHtml("#326D63"),
             Mist=ColorTranslator.FromHtml("#E8EAE0");
         public static int Current=0;
-        public static class Style{public const int Default=0,SignalBlack=1,ForestLime=2;}
+        public static class Style{public const int Default=0,SignalBlack=1,Masses=2;}
         public static class VariantIndex{public const int Atlas=0,Survey=1;}
         public static readonly string[] StyleNames=new[]{"幽绿档案","孤星 · 星核调查局","众生行记 · 万象圣堂"};
         static readonly System.Collections.Generic.Dictionary<string,Color> ColorCache=

@@ -84,7 +84,7 @@ namespace FolderLaunch {
    status.Cursor=Cursors.Hand;
    // In styles other than 0, a 56-unit strip just left of the gear also opens settings. Clicks
    // anywhere else toggle the search bar.
-   status.MouseClick+=(o,e)=>{if(Theme.Current!=0&&e.X>=gear.Left-Theme.Scale(56,artScale)&&e.X<gear.Left&&e.Y>=gear.Top&&e.Y<gear.Bottom)ShowSettings();else ShowSearch(!searchOpen);};
+   status.MouseClick+=(o,e)=>{if(Theme.Current!=Theme.Style.Default&&e.X>=gear.Left-Theme.Scale(56,artScale)&&e.X<gear.Left&&e.Y>=gear.Top&&e.Y<gear.Bottom)ShowSettings();else ShowSearch(!searchOpen);};
    bar.Paint+=(o,e)=>{using(var p=new Pen(Theme.Line))e.Graphics.DrawLine(p,24,bar.Height-1,bar.Width-24,bar.Height-1);};
    tips.SetToolTip(status,"Ctrl+K 展开检索和分类筛选");
    Controls.AddRange(new Control[] {body,footer,filter,bar,head});
@@ -521,7 +521,7 @@ namespace FolderLaunch {
      stack.Controls.Add(sec); sec.SuspendLayout();
      try{
       foreach(Entry it in list){
-       int rowH=Theme.Current==2?54:(visibleCount==1?88:56);
+       int rowH=Theme.Current==Theme.Style.Masses?54:(visibleCount==1?88:56);
        var row=new Row{Item=it,Number=numbers[it],Managing=managing,Chosen=managing&&selected.Contains(Store.Key(it.path)),
         AccessibleName=it.name+" "+it.path,Text=it.name,DesignH=rowH};
        row.BindArt();
@@ -571,7 +571,7 @@ namespace FolderLaunch {
   // ---------- Rows ----------
   int SectionHeight(Section sec,float s){
    int content=sec.Controls.Cast<Control>().Sum(r=>Theme.Scale(((Row)r).DesignH,s));
-   return Theme.Current==2?Theme.Scale(52,s)+Math.Max(Theme.Scale(48,s),content)+Theme.Scale(6,s):(Math.Max(Theme.Scale(88,s),content)+Theme.Scale(6,s));
+   return Theme.Current==Theme.Style.Masses?Theme.Scale(52,s)+Math.Max(Theme.Scale(48,s),content)+Theme.Scale(6,s):(Math.Max(Theme.Scale(88,s),content)+Theme.Scale(6,s));
   }
   void LayoutRows(){
    if(initializing||layingOut)return;layingOut=true;
@@ -579,15 +579,15 @@ namespace FolderLaunch {
    float s=artScale;int pad=Theme.Scale(10,s),h=pad;
    // The first pass only adds up the total height to decide whether the scrollbar is needed. A
    // non-section child (the empty-state label) takes 76 design units.
-   foreach(Control c in stack.Controls){var sec=c as Section;if(sec!=null){int top=h;int natural=Theme.Current!=2?Math.Max(Theme.Scale(88,s),sec.Controls.Cast<Control>().Sum(r=>Theme.Scale(((Row)r).DesignH,s)))+Theme.Scale(6+sec.Gap,s):(SectionHeight(sec,s)+Theme.Scale(sec.Gap,s));h=top+natural;} else h+=Theme.Scale(76,s);}   h+=Theme.Scale(10,s);
+   foreach(Control c in stack.Controls){var sec=c as Section;if(sec!=null){int top=h;int natural=Theme.Current!=Theme.Style.Masses?Math.Max(Theme.Scale(88,s),sec.Controls.Cast<Control>().Sum(r=>Theme.Scale(((Row)r).DesignH,s)))+Theme.Scale(6+sec.Gap,s):(SectionHeight(sec,s)+Theme.Scale(sec.Gap,s));h=top+natural;} else h+=Theme.Scale(76,s);}   h+=Theme.Scale(10,s);
    // When the scrollbar is shown, the content narrows by the system scrollbar width.
    bool need=h>body.ClientSize.Height;scroll.Visible=need;int w=Math.Max(1,body.ClientSize.Width- (need?SystemInformation.VerticalScrollBarWidth:0));
    float metricScale=artScale;
    int width=Math.Max(100,w-2*Theme.Scale(24,metricScale));int y=Theme.Scale(10,s);
    foreach(Control c in stack.Controls){var sec=c as Section;if(sec!=null){
-    sec.ArtScale=metricScale;sec.Side=Theme.Scale(Theme.Current==2?72:130,metricScale);
+    sec.ArtScale=metricScale;sec.Side=Theme.Scale(Theme.Current==Theme.Style.Masses?72:130,metricScale);
     int hh=SectionHeight(sec,s);sec.SetBounds(Theme.Scale(24,metricScale),y,width,hh);
-    int rowY=Theme.Current==2?Theme.Scale(52,metricScale):0;
+    int rowY=Theme.Current==Theme.Style.Masses?Theme.Scale(52,metricScale):0;
     int localFolio=0;
     foreach(Row row in sec.Controls){row.FolioLocal=localFolio;row.ArtScale=metricScale;row.SetBounds(sec.Side+Theme.Scale(4,metricScale),rowY,Math.Max(1,width-sec.Side-Theme.Scale(4,metricScale)),Theme.Scale(row.DesignH,s));rowY+=row.Height;localFolio++;row.Invalidate();}
     y+=hh+Theme.Scale(sec.Gap,s);sec.Invalidate();}
@@ -865,7 +865,7 @@ namespace FolderLaunch {
    return items.Count.ToString();
   }
   public void TestUI() {
-   int totalBefore=items.Count;foreach(var s in stack.Controls.OfType<Section>()){if(s.Total!=totalBefore||s.Ordinal!=categories.IndexOf(s.Group)+1)throw new Exception("section data");int rowTop=Theme.Current==2?Theme.Scale(52,artScale):0;foreach(Row r in s.Controls){if(r.Top<rowTop||r.Bottom>s.Height||r.Right>s.Width)throw new Exception("section row geometry");rowTop=r.Bottom;}}search.Text="__no_match__";if(shown.Count!=0)throw new Exception("empty filter");search.Clear();
+   int totalBefore=items.Count;foreach(var s in stack.Controls.OfType<Section>()){if(s.Total!=totalBefore||s.Ordinal!=categories.IndexOf(s.Group)+1)throw new Exception("section data");int rowTop=Theme.Current==Theme.Style.Masses?Theme.Scale(52,artScale):0;foreach(Row r in s.Controls){if(r.Top<rowTop||r.Bottom>s.Height||r.Right>s.Width)throw new Exception("section row geometry");rowTop=r.Bottom;}}search.Text="__no_match__";if(shown.Count!=0)throw new Exception("empty filter");search.Clear();
    if(shown.Count!=totalBefore)throw new Exception("reset");if(totalBefore>0) {search.Text=items[0].name;if(!shown.Contains(items[0]))throw new Exception("search");search.Clear();}
    if(groups.Items.Count>1) {groups.SelectedIndex=1;if(shown.Any(x=>x.group!=(string)groups.SelectedItem))throw new Exception("group");SetManage(true);foreach(var it in shown)selected.Add(Store.Key(it.path));if(selected.Count!=shown.Count)throw new Exception("select");SetManage(false);groups.SelectedIndex=0;}
    if(shown.Count!=totalBefore)throw new Exception("reset 2");

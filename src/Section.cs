@@ -43,19 +43,19 @@ internal class Section : Canvas {
     // scaled units, and h is at least 1.
     float x=Side+4*s, right=Width-4*s, h=Math.Max(1,bottom-y), w=right-x;
     if(w<20*s)return;
-    Color paper=Theme.C(Theme.Current==0?"#D9E7DE":Theme.Current==1?"#E9DDC5":"#E4EBF1");
-    Color ink=Theme.C(Theme.Current==0?"#164D46":Theme.Current==1?"#293332":"#192C65");
-    Color soft=Theme.C(Theme.Current==0?"#87A99B":Theme.Current==1?"#A66F4A":"#739CB9");
+    Color paper=Theme.C(Theme.Current==Theme.Style.Default?"#D9E7DE":Theme.Current==Theme.Style.SignalBlack?"#E9DDC5":"#E4EBF1");
+    Color ink=Theme.C(Theme.Current==Theme.Style.Default?"#164D46":Theme.Current==Theme.Style.SignalBlack?"#293332":"#192C65");
+    Color soft=Theme.C(Theme.Current==Theme.Style.Default?"#87A99B":Theme.Current==Theme.Style.SignalBlack?"#A66F4A":"#739CB9");
     Theme.Rect(g,paper,x,y,w,h);
     // The art takes 28% of the width, capped at 100 scaled units, and is drawn only above 24
     // units. The text width then stays at least 1.
     float art=Math.Min(w*.28f,100*s), ax=right-art;
     if(art>24*s){
       GraphicsState st=g.Save(); g.SetClip(new RectangleF(ax,y,art,h));
-      if(Theme.Current==0){
+      if(Theme.Current==Theme.Style.Default){
         Theme.Face(g,ink,new PointF[]{new PointF(ax+h/2,y),new PointF(right,y),new PointF(right,bottom),new PointF(ax,bottom)});
         Theme.Rule(g,paper,1,ax+art*.65f,y,ax+art*.65f,bottom);
-      } else if(Theme.Current==1){
+      } else if(Theme.Current==Theme.Style.SignalBlack){
         float r=Math.Min(h*.35f,art*.36f); float cx=ax+art*.6f,cy=y+h/2;
         Theme.Rect(g,ink,ax,y,art,h); Theme.Arc(g,paper,1.4f*s,cx-r,cy-r,2*r,0,360); Theme.Rule(g,soft,1,cx-r,cy,cx+r,cy);
       } else {
@@ -101,8 +101,8 @@ internal class Section : Canvas {
     float[] geom=Geometry(side,h,s);
     // Theme 2 paints everything in DrawChapter and returns. Theme 1 returns at the end of its own
     // block, so the code after it runs only for theme 0.
-    if(Theme.Current==2){ DrawChapter(g,s); return; }
-    if(Theme.Current==1){
+    if(Theme.Current==Theme.Style.Masses){ DrawChapter(g,s); return; }
+    if(Theme.Current==Theme.Style.SignalBlack){
       float laneW=Math.Max(1,Side-3*s);
       Color accent=Theme.C("#FF985B"), paper=Theme.C("#F0E5D0"), ink=Theme.C("#202727"), rule=Theme.C("#596560"), muted=Theme.C("#AD795A"), coordinate=Theme.C("#C6B8A3");
       float fill=Total>0?(float)Count/Total:0;
