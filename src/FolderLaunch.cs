@@ -400,8 +400,8 @@ namespace FolderLaunch
         {
             // Style 1 is Scan, 0 is Canal and any other value is Prism. Palette takes the raw
             // style, so values other than 0 and 1 use the third timing and colours.
-            PointerMotion m = style == 1 ? (PointerMotion)new ScanMotion()
-                : style == 0 ? new CanalMotion() : new PrismMotion();
+            PointerMotion m = style == Theme.Style.SignalBlack ? new ScanMotion()
+                : style == Theme.Style.Default ? new CanalMotion() : new PrismMotion();
             m.palette = style; return m;
         }
 
@@ -416,8 +416,8 @@ namespace FolderLaunch
     // lime mouth at the head tilts toward the direction of travel.
     internal sealed class CanalMotion : PointerMotion
     {
-        private System.Drawing.PointF target;
-        private System.Drawing.PointF head;
+        private PointF target;
+        private PointF head;
         private bool ready;
         private readonly PointF[] wake = new PointF[6];
 
@@ -469,12 +469,12 @@ namespace FolderLaunch
             float y = h - 4 * s;
             float x = head.X;
             Color deep = Theme.C("#286A60");
-            Color cyan = Theme.C("#B8D95C");
+            Color lime = Theme.C("#B8D95C");
             // On a row surface only a square at the head's height is drawn, clamped to 5 * s from
             // either edge.
             if (RowSurface)
             {
-                Theme.Rect(g, cyan, x - 3 * s, Math.Max(5 * s, Math.Min(h - 5 * s, head.Y)) - 3 * s, 6 * s, 6 * s);
+                Theme.Rect(g, lime, x - 3 * s, Math.Max(5 * s, Math.Min(h - 5 * s, head.Y)) - 3 * s, 6 * s, 6 * s);
                 return;
             }
             // wake: settling marks (back to front)
@@ -494,7 +494,7 @@ namespace FolderLaunch
             Theme.Stroke(g, deep, 1.6f * s, new PointF[] {
             new PointF(x - 24 * s, y), new PointF(x - rise, y),
             new PointF(x, y - rise * 2), new PointF(x + 18 * s, y - rise * 2) });
-            Theme.Rect(g, cyan, x - 3 * s, y - 5 * s, 6 * s, 4 * s);
+            Theme.Rect(g, lime, x - 3 * s, y - 5 * s, 6 * s, 4 * s);
         }
     }
 
@@ -502,7 +502,7 @@ namespace FolderLaunch
     // that expands over a short time.
     internal sealed class ScanMotion : PointerMotion
     {
-        private System.Drawing.PointF target;
+        private PointF target;
 
         private int cell = -1;
         private PointF locked;
@@ -565,8 +565,8 @@ namespace FolderLaunch
     // moved, capped at 1, and the energy decays exponentially each frame.
     internal sealed class PrismMotion : PointerMotion
     {
-        private System.Drawing.PointF target;
-        private System.Drawing.PointF pos;
+        private PointF target;
+        private PointF pos;
         private float vx;
         private float vy;
         private float angle;
