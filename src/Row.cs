@@ -755,17 +755,17 @@ namespace FolderLaunch {
         }
         /// <summary>
         /// Like DrawContinuation, but for the band that Section.TailBand reports for this folio.
-        /// group is used as the band's first folio, count as its row count, and slot to vary the
+        /// first is the band's first folio, count its row count, and band varies the
         /// motif. Rows before start draw nothing here.
         /// </summary>
         void DrawShortContinuation(Graphics g, int h, float s, float x, float right, int start, int palette, bool active) {
             Section sec = Parent as Section;
             if (sec == null || FolioLocal < start) return;
-            int group, count, slot; Section.TailBand(FolioLocal, sec.VisibleCount, start, out group, out count, out slot);
+            int first, count, band; Section.TailBand(FolioLocal, sec.VisibleCount, start, out first, out count, out band);
             float w = right - x; if (w < 75 * s) return;
             // Band-wide art is shifted up by this row's offset in the band, so the count rows
             // together show one picture count*h tall.
-            float scroll = -(FolioLocal - group) * h, groupH = count * h, bottom = scroll + groupH, mid = scroll + groupH * .5f;
+            float scroll = -(FolioLocal - first) * h, groupH = count * h, bottom = scroll + groupH, mid = scroll + groupH * .5f;
             float structW = Math.Min(w * .47f, 210 * s), baseX = right - structW;
             // The bevel is at most half the band height, so both slanted points stay inside the
             // band.
@@ -784,9 +784,9 @@ namespace FolderLaunch {
                 new PointF(baseX, scroll + slant * 2));
             Theme.Rule(g, route, 1, baseX + slant, scroll, baseX, scroll + slant * 2);
             Theme.Rule(g, route, 1, baseX, scroll + slant * 2, baseX, bottom);
-            // The four variants cycle with the section motif and the band slot, so neighbouring
+            // The four variants cycle with the section motif and the band, so neighbouring
             // bands differ.
-            int variant = (sec.Motif + slot + 1) % 4;
+            int variant = (sec.Motif + band + 1) % 4;
             float cx = baseX + structW * .56f, r = Math.Min(structW * .38f, groupH * .38f);
             if (palette == 0) {
                 if (variant == 0) {
@@ -855,7 +855,7 @@ namespace FolderLaunch {
             }
             // The range label appears only on the band's last row. Number 20 with count 4 gives
             // "17–20".
-            if (FolioLocal == group + count - 1) {
+            if (FolioLocal == first + count - 1) {
                 string range = (Number - count + 1).ToString("00") + "–" + Number.ToString("00");
                 // The font fits the range at about .7 of its size per character and is held
                 // between 9*s and 16*s.
@@ -948,8 +948,8 @@ namespace FolderLaunch {
             // the narrower box.
             box = Rectangle.Intersect(box, new Rectangle(0, 0, canvas.Width, canvas.Height));
             if (box.Width <= 0 || box.Height <= 0 || string.IsNullOrEmpty(value)) return;
-            PixelFormat bg = PixelFormat.Format32bppRgb;
-            using (Bitmap mask = new Bitmap(box.Width, box.Height, bg)) {
+            PixelFormat format = PixelFormat.Format32bppRgb;
+            using (Bitmap mask = new Bitmap(box.Width, box.Height, format)) {
                 using (Graphics mg = Graphics.FromImage(mask)) {
                     mg.Clear(Color.Black); mg.TextRenderingHint = System.Drawing.Text.TextRenderingHint.AntiAliasGridFit;
                     // NoPrefix stops an '&' in a folder name or path from being read as a mnemonic
@@ -958,9 +958,9 @@ namespace FolderLaunch {
                     TextRenderer.DrawText(mg, value, font, new Rectangle(0, 0, box.Width, box.Height), Color.White,
                         flags | TextFormatFlags.NoPadding | TextFormatFlags.SingleLine | TextFormatFlags.NoPrefix);
                 }
-                BitmapData mdata = mask.LockBits(new Rectangle(0, 0, mask.Width, mask.Height), ImageLockMode.ReadOnly, bg);
+                BitmapData mdata = mask.LockBits(new Rectangle(0, 0, mask.Width, mask.Height), ImageLockMode.ReadOnly, format);
                 try {
-                    BitmapData cdata = canvas.LockBits(box, ImageLockMode.ReadWrite, bg);
+                    BitmapData cdata = canvas.LockBits(box, ImageLockMode.ReadWrite, format);
                     try {
                         // Rows are copied one at a time through Stride because a bitmap row may be
                         // padded past Width*4 bytes. The buffers hold only the pixel bytes.
@@ -1057,8 +1057,8 @@ namespace FolderLaunch {
             float artRight = survey ? 0f : MassesArtWidth(g, w, s, off);
             if (!survey) {
                 Section sec = Parent as Section; int motif = sec == null ? 0 : sec.Motif;
-                int groupCount = sec == null ? 1 : Math.Max(1, sec.VisibleCount);
-                int displayedGroups = Math.Min(3, groupCount);
+                int visible = sec == null ? 1 : Math.Max(1, sec.VisibleCount);
+                int groupRows = Math.Min(3, visible);
                 Color body = down ? Theme.C("#C9DFED") : (active ? Theme.C("#DBE7F2") : Theme.C("#F7F8F7"));
                 g.Clear(body);
                 float fieldEnd = off + 98 * s, continuityRight = w - 4 * s;
@@ -1071,7 +1071,7 @@ namespace FolderLaunch {
                     float slant = sec == null ? 0 : sec.ArtBias;
                     // Group art spans up to three rows and is shifted by this row's folio, so
                     // those rows form one picture.
-                    float groupScroll = -FolioLocal * h, groupH = displayedGroups * h;
+                    float groupScroll = -FolioLocal * h, groupH = groupRows * h;
                     float groupMid = groupScroll + groupH / 2;
                     if (motif % 4 == 3 && FolioLocal == 0 && w - off > 340*s) {
                         float seamL = off + Theme.Scale(110, s); float seamR = seamL + 38 * s;
@@ -1143,13 +1143,13 @@ namespace FolderLaunch {
                     float strip = continuityRight - 31 * s, inset = strip - fieldEnd;
                     GraphicsState continuation = g.Save();
                     g.SetClip(new RectangleF(fieldEnd, 0, Math.Max(1, inset), h));
-                    if (sec != null) DrawFolioArt(g, fieldEnd, strip, h, s, 2, FolioLocal, groupCount, sec.Group, active);
+                    if (sec != null) DrawFolioArt(g, fieldEnd, strip, h, s, 2, FolioLocal, visible, sec.Group, active);
                     g.Restore(continuation);
                     Theme.Rule(g, Theme.C("#BBCDD7"), .8f * s, continuityRight - 3 * s, 0, continuityRight - 3 * s, h);
                     // Corner ticks mark the first and last row of the section.
                     if (FolioLocal == 0) Theme.Stroke(g, Theme.C("#A3B9CB"), 1 * s,
                         new PointF(continuityRight-16*s,2*s), new PointF(continuityRight-3*s,2*s), new PointF(continuityRight-3*s,13*s));
-                    if (FolioLocal == groupCount - 1) Theme.Stroke(g, Theme.C("#A3B9CB"), 1 * s,
+                    if (FolioLocal == visible - 1) Theme.Stroke(g, Theme.C("#A3B9CB"), 1 * s,
                         new PointF(continuityRight-16*s,h-3*s), new PointF(continuityRight-3*s,h-3*s), new PointF(continuityRight-3*s,h-14*s));
                 }
                 Theme.Rule(g, Theme.C("#CFD8DF"), 1, fieldEnd + 8 * s, h - 1, continuityRight, h - 1);
@@ -1222,15 +1222,15 @@ namespace FolderLaunch {
                             TextFormatFlags.PathEllipsis | TextFormatFlags.VerticalCenter);
                 }
             } else if (!deferText) {
-                int atlasWidth = off + Theme.Scale(110, s);
-                int atlasTw = Math.Max(1, w - atlasWidth - Theme.Scale(42, s));
+                int massesLeft = off + Theme.Scale(110, s);
+                int massesWidth = Math.Max(1, w - massesLeft - Theme.Scale(42, s));
                 using (Font nf = new Font("Noto Serif SC SemiBold", Math.Max(9, 21 * s), FontStyle.Regular, GraphicsUnit.Pixel))
                     Theme.Txt(g, Item.name, nf, void_,
-                        new Rectangle(atlasWidth, (int)(mid - 26 * s), atlasTw, Theme.Scale(29,s)),
+                        new Rectangle(massesLeft, (int)(mid - 26 * s), massesWidth, Theme.Scale(29,s)),
                         TextFormatFlags.EndEllipsis | TextFormatFlags.VerticalCenter);
                 using (Font pf = new Font("Noto Sans SC", Math.Max(9, 14f * s), FontStyle.Regular, GraphicsUnit.Pixel))
                     Theme.Txt(g, Item.path, pf, ink,
-                        new Rectangle(atlasWidth, (int)(mid + 3 * s), atlasTw, Theme.Scale(23,s)),
+                        new Rectangle(massesLeft, (int)(mid + 3 * s), massesWidth, Theme.Scale(23,s)),
                         TextFormatFlags.PathEllipsis | TextFormatFlags.VerticalCenter);
             }
             if (!Managing) {

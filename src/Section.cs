@@ -278,12 +278,12 @@ internal class Section : Canvas {
       GraphicsState st=g.Save(); g.SetClip(new RectangleF(paintX,1*s,paintRight-paintX,header-2*s));
       // Odd motifs centre the art at 62% of the strip and even ones at 37%, each shifted by
       // ArtBias of up to ±7.2%.
-      float football=paintRight-paintX, cx2=paintX+football*((Motif%2==1?.62f:.37f)+ArtBias);
+      float paintW=paintRight-paintX, cx2=paintX+paintW*((Motif%2==1?.62f:.37f)+ArtBias);
       float r=31*s;
-      Theme.Rect(g,pale,paintX,1*s,football,header-2*s);
+      Theme.Rect(g,pale,paintX,1*s,paintW,header-2*s);
       int artType=Motif;
       if(artType==0){
-        Theme.Face(g,ink,new[]{new PointF(paintX,0),new PointF(paintX+football*.28f,0),new PointF(paintX+football*.28f-header/2,header),new PointF(paintX,header)});
+        Theme.Face(g,ink,new[]{new PointF(paintX,0),new PointF(paintX+paintW*.28f,0),new PointF(paintX+paintW*.28f-header/2,header),new PointF(paintX,header)});
         Theme.Face(g,blue,new[]{new PointF(cx2,0),new PointF(cx2+header,header),new PointF(paintRight,header),new PointF(paintRight,0)});
         Theme.Face(g,ocean,new[]{new PointF(cx2,0),new PointF(cx2+header/2,header/2),new PointF(cx2,header),new PointF(cx2-header/2,header/2)});
       } else if(artType==1){
@@ -322,7 +322,7 @@ internal class Section : Canvas {
         Theme.Diamond(g,acc,cx2,centerY,4*s);
       }
       Theme.Face(g,pink,new[]{new PointF(paintRight-9*s,0),new PointF(paintRight,0),new PointF(paintRight,9*s)});
-      float progressW=football*.38f;
+      float progressW=paintW*.38f;
       Theme.Rule(g,rule,1,paintRight-progressW-8*s,header-7*s,paintRight-8*s,header-7*s);
       if(fill>0) Theme.Rule(g,acc,2*s,paintRight-progressW-8*s,header-7*s,paintRight-progressW-8*s+progressW*fill,header-7*s);
       g.Restore(st);

@@ -219,11 +219,11 @@ internal class StartupSequence : Control
         }
         if (phase > HoldEndPhase && phase < Phase2Start)
         {
-            using (Bitmap auth = new Bitmap(Width, Height))
+            using (Bitmap scene = new Bitmap(Width, Height))
             {
-                using (Graphics ag = Graphics.FromImage(auth)) PaintScene(ag);
+                using (Graphics sg = Graphics.FromImage(scene)) PaintScene(sg);
                 Graphics g = e.Graphics;
-                g.DrawImageUnscaled(auth, 0, 0);
+                g.DrawImageUnscaled(scene, 0, 0);
                 // The divisor 0.02 is the width of the band between HoldEndPhase and Phase2Start,
                 // so lt runs 0 to 1 and the sine rises and falls once, peaking at phase 0.73.
                 float lt = (phase - HoldEndPhase) / 0.02f;
@@ -233,7 +233,7 @@ internal class StartupSequence : Control
                 int y = (int)(Height * 0.47f);
                 int h = Math.Max(1, (int)(Height * 0.034f));
                 if (shift > 0)
-                    g.DrawImage(auth, new Rectangle(shift, y, Width - shift, h),
+                    g.DrawImage(scene, new Rectangle(shift, y, Width - shift, h),
                         new Rectangle(0, y, Width - shift, h), GraphicsUnit.Pixel);
                 Theme.Rule(g, C("#D7E94B"), Math.Max(1f, Height * 0.002f),
                     Width * 0.08f, y + h, Width * 0.92f, y + h);
