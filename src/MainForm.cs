@@ -219,13 +219,12 @@ namespace FolderLaunch {
    {
     try {
      BootProgress(35,"建立目录索引",0,items.Count);
-     var work=Stopwatch.StartNew();int materialized=0;
+     var work=Stopwatch.StartNew();
      // Rows are built on the UI thread. After every 12 ms of work the loop yields so the overlay
      // can repaint. Progress maps rows onto 35–80: for example 20 of 40 rows gives 35+45*20/40 =
      // 57.
-     foreach(int _ in BuildRows()){
+     foreach(int materialized in BuildRows()){
       if(IsDisposed||Disposing)return;
-      materialized=_;
       if(work.ElapsedMilliseconds>=12){
        BootProgress(35+45*materialized/Math.Max(1,items.Count),"建立目录索引",materialized,items.Count);work.Restart();
        await Task.Yield();
@@ -375,35 +374,35 @@ namespace FolderLaunch {
    }
    if(DisplayArt.English("其他")!="OTHER"||DisplayArt.English("学习")!="STUDIES"||DisplayArt.English("新项目")!="PROJECTS")throw new Exception("display mapping");
    // traces must be finite and owned by pointer state, not by global wall time
-   for(int seed=0;seed<3;seed++){
-    var m=PointerMotion.Create(seed);for(int i=0;i<20;i++){m.TraceMove(new PointF(i*8,22));m.Advance(.016f);}
+   for(int style=0;style<3;style++){
+    var m=PointerMotion.Create(style);for(int i=0;i<20;i++){m.TraceMove(new PointF(i*8,22));m.Advance(.016f);}
     if(m.TraceCount<5)throw new Exception("trace sampling");
     m.Release();for(int i=0;i<80;i++)m.Advance(.016f);
     if(m.TraceCount!=0)throw new Exception("trace cleanup");
    }
-   for(int seed=0;seed<3;seed++){
-    var m=PointerMotion.Create(seed);m.Move(new PointF(50,16));m.Move(new PointF(150,25));
+   for(int style=0;style<3;style++){
+    var m=PointerMotion.Create(style);m.Move(new PointF(50,16));m.Move(new PointF(150,25));
     using(var bmp=new Bitmap(220,55))using(var g=Graphics.FromImage(bmp)){
      for(int f=0;f<120;f++){m.Step(.016f);m.Paint(g,220,55,1);}
     }
    }
-   for(int seed=0;seed<3;seed++){
-    StartCurtain(seed,true);
+   for(int style=0;style<3;style++){
+    StartCurtain(style,true);
     if(curtain==null||curtain.Region==null||!curtain.Visible)throw new Exception("motion overlay");
-    float original=curtain.Intro;
+    float intro=curtain.Intro;
     // The intro ends at phase .24, the full duration ends at 1, and the middle of the reveal lands
     // at .62.
-    if(Math.Abs(curtain.TimeAt(original)-.24f)>.0001f||Math.Abs(curtain.TimeAt(curtain.Duration)-1f)>.0001f
-     ||curtain.Reveal>280||curtain.Hold<580||Math.Abs(curtain.TimeAt(original+curtain.Hold+curtain.Reveal*.5f)-.62f)>.0001f)
+    if(Math.Abs(curtain.TimeAt(intro)-.24f)>.0001f||Math.Abs(curtain.TimeAt(curtain.Duration)-1f)>.0001f
+     ||curtain.Reveal>280||curtain.Hold<580||Math.Abs(curtain.TimeAt(intro+curtain.Hold+curtain.Reveal*.5f)-.62f)>.0001f)
      throw new Exception("three-stage timing");
-    if(Math.Abs(curtain.TimeAt(original+curtain.Hold*.2f)-curtain.TimeAt(original+curtain.Hold*.8f))>.0001f
-     ||curtain.TimeAt(original+curtain.Hold+20)<=.24f)
+    if(Math.Abs(curtain.TimeAt(intro+curtain.Hold*.2f)-curtain.TimeAt(intro+curtain.Hold*.8f))>.0001f
+     ||curtain.TimeAt(intro+curtain.Hold+20)<=.24f)
      throw new Exception("hold curve");
     curtain.Begin();
     var timer=Stopwatch.StartNew();
     bool moved=false;
     while(curtain!=null&&timer.ElapsedMilliseconds<1800){Application.DoEvents();if(curtain!=null&&curtain.Phase>.05f)moved=true;Thread.Sleep(12);}
-    if(!moved||curtain!=null){StopCurtain();throw new Exception("motion timing/cleanup "+seed);}
+    if(!moved||curtain!=null){StopCurtain();throw new Exception("motion timing/cleanup "+style);}
    }
   }
   public void ChangeStyle(int n,bool persist=true) {
@@ -582,16 +581,15 @@ namespace FolderLaunch {
    foreach(Control c in stack.Controls){var sec=c as Section;if(sec!=null){int top=h;int natural=Theme.Current!=Theme.Style.Masses?Math.Max(Theme.Scale(88,s),sec.Controls.Cast<Control>().Sum(r=>Theme.Scale(((Row)r).DesignH,s)))+Theme.Scale(6+sec.Gap,s):(SectionHeight(sec,s)+Theme.Scale(sec.Gap,s));h=top+natural;} else h+=Theme.Scale(76,s);}   h+=Theme.Scale(10,s);
    // When the scrollbar is shown, the content narrows by the system scrollbar width.
    bool need=h>body.ClientSize.Height;scroll.Visible=need;int w=Math.Max(1,body.ClientSize.Width- (need?SystemInformation.VerticalScrollBarWidth:0));
-   float metricScale=artScale;
-   int width=Math.Max(100,w-2*Theme.Scale(24,metricScale));int y=Theme.Scale(10,s);
+   int width=Math.Max(100,w-2*Theme.Scale(24,s));int y=Theme.Scale(10,s);
    foreach(Control c in stack.Controls){var sec=c as Section;if(sec!=null){
-    sec.ArtScale=metricScale;sec.Side=Theme.Scale(Theme.Current==Theme.Style.Masses?72:130,metricScale);
-    int hh=SectionHeight(sec,s);sec.SetBounds(Theme.Scale(24,metricScale),y,width,hh);
-    int rowY=Theme.Current==Theme.Style.Masses?Theme.Scale(52,metricScale):0;
+    sec.ArtScale=s;sec.Side=Theme.Scale(Theme.Current==Theme.Style.Masses?72:130,s);
+    int hh=SectionHeight(sec,s);sec.SetBounds(Theme.Scale(24,s),y,width,hh);
+    int rowY=Theme.Current==Theme.Style.Masses?Theme.Scale(52,s):0;
     int localFolio=0;
-    foreach(Row row in sec.Controls){row.FolioLocal=localFolio;row.ArtScale=metricScale;row.SetBounds(sec.Side+Theme.Scale(4,metricScale),rowY,Math.Max(1,width-sec.Side-Theme.Scale(4,metricScale)),Theme.Scale(row.DesignH,s));rowY+=row.Height;localFolio++;row.Invalidate();}
+    foreach(Row row in sec.Controls){row.FolioLocal=localFolio;row.ArtScale=s;row.SetBounds(sec.Side+Theme.Scale(4,s),rowY,Math.Max(1,width-sec.Side-Theme.Scale(4,s)),Theme.Scale(row.DesignH,s));rowY+=row.Height;localFolio++;row.Invalidate();}
     y+=hh+Theme.Scale(sec.Gap,s);sec.Invalidate();}
-    else {c.SetBounds(Theme.Scale(24,metricScale),y,width,Theme.Scale(72,s));y+=Theme.Scale(76,s);}}
+    else {c.SetBounds(Theme.Scale(24,s),y,width,Theme.Scale(72,s));y+=Theme.Scale(76,s);}}
    stack.Size=new Size(w,Math.Max(h,y));
    // Maximum h-1 with LargeChange equal to the viewport lets the last page line up with the bottom
    // of the content.
