@@ -218,14 +218,14 @@ namespace FolderLaunch
                             using (Font title = new Font("Arial", 14, FontStyle.Bold)) g.DrawString(new[] { "WULING", "LONE STAR", "MASSES TRAVELS" }[col], title, Brushes.Black, col * 400 + 10, 8);
                             for (int cycle = 0; cycle < segment; cycle++)
                             {
-                                int gene, phase; int period = Row.SpreadAt(cycle, out gene, out phase);
+                                int first, len; int spread = Row.SpreadAt(cycle, out first, out len);
                                 // Each cell is drawn in local coordinates and restored, so
                                 // transforms never accumulate across cells.
                                 GraphicsState cell = g.Save(); g.TranslateTransform(col * 400, cycle * rowHeight + 38);
                                 Row.DrawFolioArt(g, 12, 388, rowHeight, 1f, col, cycle, segment, "其他", false);
-                                // Only the row where cycle equals gene also shows its period,
+                                // Only the first row of a spread also shows the spread number,
                                 // numbered from 1.
-                                using (Font number = new Font("Arial", 10)) g.DrawString((cycle + 1).ToString("00") + (cycle == gene ? " / " + (period + 1).ToString("00") : ""), number, Brushes.Black, 4, 18);
+                                using (Font number = new Font("Arial", 10)) g.DrawString((cycle + 1).ToString("00") + (cycle == first ? " / " + (spread + 1).ToString("00") : ""), number, Brushes.Black, 4, 18);
                                 using (Pen rule = new Pen(Color.FromArgb(55, 100, 100, 100))) g.DrawLine(rule, 12, rowHeight - 1, 388, rowHeight - 1);
                                 g.Restore(cell);
                             }
