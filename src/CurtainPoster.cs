@@ -262,10 +262,10 @@ namespace FolderLaunch {
     }
 
     private static void Masses(Graphics g,float w,float h,float u,float m){
-      var azure=C("#192C65"); var indigo=C("#111B3C");
+      var navy=C("#192C65"); var indigo=C("#111B3C");
       var white=C("#F3F2EC"); var blue=C("#A7C6DB"); var sky=C("#168CCB");
       var rose=C("#A32970");
-      Theme.Rect(g,azure,0,0,w,h);
+      Theme.Rect(g,navy,0,0,w,h);
       float ox=w*0.56f,oy=h*0.3f,r=w*0.45f;
       Theme.Face(g,indigo,new[]{new PointF(0,0),new PointF(w,0),
         new PointF(w,h*0.34f),new PointF(w*0.24f,h*0.65f),new PointF(0,h*0.65f)});
