@@ -15,7 +15,7 @@ internal class Head : Canvas {
  /// skipped below that. Only Atlas is drawn here; the other themes clear the surface with their own
  /// background.
  /// </summary>
- protected override void OnPaint(PaintEventArgs e){Graphics g=e.Graphics;g.Clear(Theme.Paper);g.SmoothingMode=SmoothingMode.AntiAlias;g.PixelOffsetMode=PixelOffsetMode.HighQuality;int w=Width,h=Height;float s=h/170f;int m=Theme.Scale(25,s),bottom=h-Theme.Scale(15,s);if(Theme.Current!=Theme.VariantIndex.Atlas){DrawAlternate(g,w,h,s,m,bottom);return;}
+ protected override void OnPaint(PaintEventArgs e){Graphics g=e.Graphics;g.Clear(Theme.Paper);g.SmoothingMode=SmoothingMode.AntiAlias;g.PixelOffsetMode=PixelOffsetMode.HighQuality;int w=Width,h=Height;float s=h/170f;int m=Theme.Scale(25,s),bottom=h-Theme.Scale(15,s);if(Theme.Current!=Theme.Style.Default){DrawAlternate(g,w,h,s,m,bottom);return;}
   // slash is where the slanted panel edge meets the bottom, and slashFar is where it meets the
   // top. markClear is the room left of that edge for the ring marks, floored at zero.
   int mw=Theme.Scale(214,s),mx=w-mw;float slashSh=29f*s,slash=mx-slashSh;float slashFar=slash+Theme.Cut(bottom),limeW=20f*s,markSL=mx-188f*s;float markClear=Math.Max(0,slashFar-markSL-8f*s);
@@ -53,7 +53,7 @@ internal class Head : Canvas {
  /// <summary>
  /// Any theme other than Survey falls through to the cathedral style.
  /// </summary>
- void DrawAlternate(Graphics g,int w,int h,float s,int m,int bottom){if(Theme.Current==Theme.VariantIndex.Survey)DrawSurvey(g,w,h,s,m,bottom);else DrawCathedral(g,w,h,s,m,bottom);}void DrawSurvey(Graphics g,int w,int h,float s,int m,int bottom){
+ void DrawAlternate(Graphics g,int w,int h,float s,int m,int bottom){if(Theme.Current==Theme.Style.SignalBlack)DrawSurvey(g,w,h,s,m,bottom);else DrawCathedral(g,w,h,s,m,bottom);}void DrawSurvey(Graphics g,int w,int h,float s,int m,int bottom){
 // column takes 45% of the text width, and the artwork to its right is clipped to 134*s tall.
 Color background=Theme.C("#101617"),ivory=Theme.C("#F0E5D0"),orange=Theme.C("#FF985B"),rule=Theme.C("#596561"),dark=Theme.C("#293430"),coordinate=Theme.C("#C6B8A3");g.Clear(background);float left=m,right=w-m,text=right-left,column=text*.45f,baseline=left+column;float cx=right-116*s,cy=71*s,site=58*s,outer=134*s;var sv=g.Save();g.SetClip(new RectangleF(baseline,0,Math.Max(1,right-baseline),outer));Theme.Face(g,dark,new[]{new PointF(baseline+Theme.Cut(outer),0),new PointF(right,0),new PointF(right,outer),new PointF(baseline,outer)});Theme.Rule(g,rule,1,baseline+Theme.Cut(outer),0,baseline,outer);Theme.Rule(g,rule,1,baseline+Theme.Cut(outer)+12*s,0,baseline+12*s,outer);
 for(int i=0;i<3;i++){float r=site+i*13*s;Theme.Arc(g,rule,1,cx-r,cy-r,2*r,0,360);}Theme.Rule(g,rule,1,baseline,cy,right,cy);Theme.Rule(g,rule,1,cx,0,cx,outer);

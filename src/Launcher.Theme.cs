@@ -18,7 +18,6 @@ namespace FolderLaunch {
             Mist=ColorTranslator.FromHtml("#E8EAE0");
         public static int Current=0;
         public static class Style{public const int Default=0,SignalBlack=1,Masses=2;}
-        public static class VariantIndex{public const int Atlas=0,Survey=1;}
         public static readonly string[] StyleNames=new[]{"幽绿档案","孤星 · 星核调查局","众生行记 · 万象圣堂"};
         static readonly System.Collections.Generic.Dictionary<string,Color> ColorCache=
             new System.Collections.Generic.Dictionary<string,Color>(StringComparer.OrdinalIgnoreCase);
